@@ -11,19 +11,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { Name = name; }
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string processName) { ProcessName = processName; }
-
-        public string ProcessName { get; }
+        public BepInProcess(string processName) { }
     }
 
     public static class Paths
@@ -38,11 +34,11 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
-        public void LogError(object data) => Console.Error.WriteLine("[Error  :" + SourceName + "] " + data);
+        public void LogError(object data) => Console.Error.WriteLine("[Error  :" + sourceName + "] " + data);
     }
 }
 

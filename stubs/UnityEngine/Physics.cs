@@ -81,7 +81,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int AllLayers = -1;
-        private static readonly HashSet<(object, object)> ignored = new HashSet<(object, object)>();
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
@@ -114,16 +113,9 @@ namespace UnityEngine
             return true;
         }
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) => Pair(collider1, collider2, ignore);
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) => Pair(layer1, layer2, ignore);
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignored.Contains((layer1, layer2));
-
-        private static void Pair(object first, object second, bool ignore)
-        {
-            if (ignore) { ignored.Add((first, second)); ignored.Add((second, first)); }
-            else { ignored.Remove((first, second)); ignored.Remove((second, first)); }
-        }
+        // Nothing here sets a pair of colliders or layers to ignore each other.
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => false;
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
         internal static IEnumerable<Collider> Live(QueryTriggerInteraction query) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && !(c.isTrigger && query == QueryTriggerInteraction.Ignore));
