@@ -104,8 +104,7 @@ namespace ValvoDex.EggingOn
             Camera camera = Camera.main;
             // The push goes toward screen-right, or world X without a main camera. A right vector
             // parallel to guide projects to zero and is rejected below.
-            Vector3 view = Vector3.ProjectOnPlane(camera == null ? Vector3.right : camera.transform.right, guide);
-            Vector3 forward = view.normalized;
+            Vector3 forward = Vector3.ProjectOnPlane(camera == null ? Vector3.right : camera.transform.right, guide).normalized;
             // Any component above 0.001 on a frozen position axis skips the push.
             if (forward.sqrMagnitude < 0.9f || AxisLocked(body.constraints, forward)) return "skipped: impulse direction constrained";
             foreach (Vector3 obstacle in obstacleNormals)
