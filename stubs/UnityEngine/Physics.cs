@@ -59,16 +59,14 @@ namespace UnityEngine
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.position + center, size);
+        public override Bounds bounds => new Bounds(transform.position, size);
     }
 
     public sealed class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
-        public override Bounds bounds => new Bounds(transform.position + center, Vector3.one * (2f * radius));
+        public override Bounds bounds => new Bounds(transform.position, Vector3.one * (2f * radius));
     }
 
     public sealed class CapsuleCollider : Collider { }
